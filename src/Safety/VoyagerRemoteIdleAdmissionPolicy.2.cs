@@ -42,7 +42,7 @@ public static class VoyagerRemoteIdleAdmissionPolicy
         var journey = facts.JourneyBudget;
         var move = facts.MovementReserve;
         var evidence = new NativeResumeDecisionEvidence(
-            "native_idle_admission", journey?.CurrentGameTick, journey?.NowUtc, enabled: true);
+            "native_idle_admission", journey?.CurrentGameTick, journey?.NowUtc, factsObserved: true);
         // Gives null for a missing value and false for a present one that is NaN, infinite or
         // negative.
         bool? Observed(double? value) => value.HasValue ? Known(value) : (bool?)null;
@@ -120,7 +120,7 @@ public static class VoyagerRemoteIdleAdmissionPolicy
         }
         if (facts.ReturnOnlyBudget != null)
         {
-            var failure = VoyagerReturnOnlyIdleBudget.ReserveFailure(facts.ReturnOnlyBudget, journey, nativeCapture: true);
+            var failure = VoyagerReturnOnlyIdleBudget.ReserveFailure(facts.ReturnOnlyBudget, journey, requireStrictIdle: true);
             if (failure != null) return Nested(failure);
             return new VoyagerRemoteIdleAdmissionDecision { Proved = true };
         }

@@ -33,7 +33,7 @@ public static class VoyagerReturnOnlyContinuationPolicy
         DateTimeOffset now)
     {
         const string code = "return_only_continuation_echo";
-        var e = new NativeResumeDecisionEvidence(code, now: now);
+        var e = new NativeResumeDecisionEvidence(code, null, now, true);
         var x = p?.ReturnOnlyContinuation;
         e.Number("requested_source_tick", r.ExpectedRecoveryGameTick);
         e.Number("returned_source_tick", x?.SourceGameTick);
@@ -160,7 +160,7 @@ public static class VoyagerReturnOnlyContinuationPolicy
     public static NativeResumeFailureSnapshot RequestFailure(PrepareOwnedWorldResumeRequest r)
     {
         const string code = "return_only_continuation_request";
-        var e = new NativeResumeDecisionEvidence(code);
+        var e = new NativeResumeDecisionEvidence(code, null, null, true);
         e.Number("expected_source_tick", r.ExpectedRecoveryGameTick);
         e.Number("requested_charge_ticks", r.MaximumChargeGameTicks);
         e.Number("requested_charge_seconds", r.MaximumChargeWallSeconds);
@@ -213,7 +213,7 @@ public static class VoyagerReturnOnlyContinuationPolicy
         VoyagerReturnOnlyContinuationFacts f)
     {
         var e = new NativeResumeDecisionEvidence(
-            "return_only_continuation_source", now: f.NowUtc);
+            "return_only_continuation_source", null, f.NowUtc, true);
         e.Number("source_tick", f.SourceGameTick);
         e.Number("primary_tick", f.PrimaryGameTick);
         e.Number("credential_minimum_tick", f.CredentialMinimumGameTick);
@@ -374,12 +374,4 @@ public static class VoyagerReturnOnlyContinuationPolicy
                 f.ProposedWallDeadlineUtc.HasValue
         };
     }
-}
-
-public sealed class VoyagerReturnOnlyIdleBudgetFacts
-{
-    public bool? ExactTaskBinding { get; set; }
-    public long StartedAtGameTick { get; set; }
-    public long MaximumGameTicks { get; set; }
-    public DateTimeOffset DeadlineUtc { get; set; }
 }

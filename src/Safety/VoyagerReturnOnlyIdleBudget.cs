@@ -146,10 +146,10 @@ public static class VoyagerReturnOnlyIdleBudget
     /// Shared evidence header, so every decision records the task cap, the original budget and the
     /// reserved stop ticks.
     /// </summary>
-    static Contracts.Players.NativeResumeDecisionEvidence Evidence(
+    static NativeResumeDecisionEvidence Evidence(
         VoyagerReturnOnlyIdleBudgetFacts t, VoyagerLocalActionBudgetFacts f)
     {
-        var e = new Contracts.Players.NativeResumeDecisionEvidence(
+        var e = new NativeResumeDecisionEvidence(
             "return_only_native_idle", f.CurrentGameTick, f.NowUtc, true);
         e.Number("task_start_tick", t.StartedAtGameTick);
         e.Number("new_tick_cap", t.MaximumGameTicks);

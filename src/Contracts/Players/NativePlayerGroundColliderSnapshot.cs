@@ -1,0 +1,6 @@
+namespace Norretro.Contracts.Players
+{
+    public sealed class NativePlayerGroundColliderSnapshot
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Norretro.Contracts.Sessions
+{
+    public sealed class PreparedFlightCheckpointReloadPlan
+    {
+        public string CheckpointId { get; set; }
+        public ReturnOnlyTaskSnapshot? ReturnOnlyTask { get; set; }
+        public long SavedGameTick { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Norretro.Bridge.Core.Safety
+{
+    public enum NativeResumeContactStep
+    {
+        Pending,
+        Ready,
+        AlreadyRetired,
+        Rejected
+    }
+}

@@ -1,0 +1,9 @@
+namespace Norretro.Bridge.Core.Safety
+{
+    public enum NativeResumeInitializationStep
+    {
+        Pending,
+        Ready,
+        Rejected
+    }
+}

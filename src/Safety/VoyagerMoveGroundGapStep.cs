@@ -1,0 +1,11 @@
+namespace Norretro.Bridge.Core.Safety
+{
+    public enum VoyagerMoveGroundGapStep
+    {
+        Grounded,
+        ContinueGap,
+        Duplicate,
+        Stop,
+        Rejected
+    }
+}

@@ -1,0 +1,7 @@
+namespace Norretro.Bridge.Core.Safety
+{
+    public enum VoyagerWarpPathEnvelope
+    {
+        Clear
+    }
+}
