@@ -7,7 +7,7 @@ namespace Norretro.Contracts.Actions
         public List<int> BeltObjectIds { get; set; }
         public int EvidenceVersion { get; set; }
         public List<int> InserterObjectIds { get; set; }
-        public List<BeltCargoItemSnapshot> Items { get; set; }
+        public List<ProductionReturnItem> Items { get; set; }
         public string NativeOperation { get; set; }
         public int PathId { get; set; }
         public int SelectedObjectId { get; set; }

@@ -7,7 +7,7 @@ namespace Norretro.Contracts.Factory
         public List<NativeStackAttachmentSnapshot> Attachments { get; set; }
         public bool Complete { get; set; }
         public int EvidenceVersion { get; set; }
-        public List<NativeStackLayerSnapshot> Layers { get; set; }
+        public List<FactoryEntitySnapshot> Layers { get; set; }
         public int RootObjectId { get; set; }
         public int SelectedObjectId { get; set; }
         public string State { get; set; }

@@ -3,7 +3,7 @@ namespace Norretro.Contracts.Sessions
     public sealed class PreparedFlightCheckpointReloadPlan
     {
         public string CheckpointId { get; set; }
-        public ReturnOnlyTaskSnapshot? ReturnOnlyTask { get; set; }
+        public VoyagerReturnOnlyRecoveryRequest? ReturnOnlyTask { get; set; }
         public long SavedGameTick { get; set; }
     }
 }

@@ -1,8 +1,0 @@
-namespace Norretro.Contracts.Factory
-{
-    public sealed class NativeStackLayerSnapshot
-    {
-        public int ItemId { get; set; }
-        public int ObjectId { get; set; }
-    }
-}
