@@ -12,7 +12,7 @@ namespace Norretro.Bridge.Core.Factory
         public List<BlueprintBuildObjectState> Objects { get; set; } = new();
         public string Phase { get; set; }
         public string PlanHash { get; set; }
-        public List<StructuredConstructionControlState>? PreviousConstructionWindows { get; set; }
+        public List<StructuredConstructionControlState>? PreviousConstructionWindows { get; set; } = new();
         public List<SavedPaidConstructionStop> SavedPaidStops { get; set; } = new();
         public SavedFactoryTailCertificate? SavedTailCompletion { get; set; }
         public BlueprintSiteSnapshot Site { get; set; }
