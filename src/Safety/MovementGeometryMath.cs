@@ -16,14 +16,14 @@ public static class MovementGeometryMath
         Math.Min(maximum, Math.Max(minimum, value));
 
     /// <summary>
-    /// Every shape needs finite extents (the planner reads them for all shapes) and a finite
-    /// non-negative radius; a capsule (half-axis in Extents) and a box (half-sizes in Extents)
-    /// also need a non-zero finite rotation.
+    /// Every shape needs finite extents (the planner reads them for all shapes; a capsule's
+    /// half-axis, a box's half-sizes) and a finite non-negative radius; a box also needs a
+    /// non-zero finite rotation.
     /// </summary>
     public static bool ValidCollider(WalkingColliderSnapshot collider) =>
         collider is not null && collider.Shape is "sphere" or "capsule" or "box" &&
         ValidPoint(collider.Centre) && ValidPoint(collider.Extents) && Finite(collider.Radius) && collider.Radius >= 0 &&
-        (collider.Shape == "sphere" || collider.Rotation is { } q &&
+        (collider.Shape != "box" || collider.Rotation is { } q &&
             Finite(q.W) && Finite(q.X) && Finite(q.Y) && Finite(q.Z) &&
             q.W * q.W + q.X * q.X + q.Y * q.Y + q.Z * q.Z > 0);
 
