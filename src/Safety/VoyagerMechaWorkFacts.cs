@@ -14,5 +14,6 @@ namespace Norretro.Bridge.Core.Safety
         public bool MechaLabBindingVerified { get; set; }
         public int[] ResearchBufferPointCounts { get; set; }
         public List<VoyagerQueuedResearchFacts> QueuedResearch { get; set; }
+        public bool ResearchQueuePaused { get; set; }
     } // [VoyagerMechaWorkFacts]
 }

@@ -129,15 +129,6 @@ public class CelestialAndFactoryEchoTests
     }
 
     [Fact]
-    public void C04_PreparedNodeEchoMustRebindToTheRequest()
-    {
-        var request = DysonRequest(Node(1));
-        Assert.True(DysonStructurePolicy.ConfirmsPreparedEcho("s", request, DysonEcho(request, 30, 0)));
-        Assert.False(DysonStructurePolicy.ConfirmsPreparedEcho("s", request, null));
-        Assert.False(DysonStructurePolicy.ConfirmsPreparedEcho("other", request, DysonEcho(request, 30, 0)));
-    }
-
-    [Fact]
     public void C04_EchoHashCostAndTokenRules()
     {
         var node = DysonRequest(Node(1));

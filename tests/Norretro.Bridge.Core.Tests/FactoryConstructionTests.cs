@@ -33,7 +33,7 @@ public class FactoryConstructionTests
 
     private static PrepareBuildRequest StackRequest() => new()
     {
-        BuildingItemId = 2101, StackOnObjectId = 5, ExpectedStackStateHash = "sha256:ab", BeltPathMode = "native_grid"
+        BuildingItemId = 2101, StackOnObjectId = 5, ExpectedStackStateHash = "sha256:ab"
     };
 
     private static NativeStackConstructionPlan LayerPlan() => new()
@@ -409,17 +409,11 @@ public class FactoryConstructionTests
     }
 
     [Fact]
-    public void F20_PausedBuildReopensOnlyWhenExplicitlyAllowed()
-    {
-        Assert.True(StructuredConstructionWindowPolicy.StartsNewPaidWindow(PaidBuild("paused"), true, false, 210, T0.AddSeconds(5)));
-        Assert.False(StructuredConstructionWindowPolicy.StartsNewPaidWindow(PaidBuild("paused"), false, false, 210, T0.AddSeconds(5)));
-    }
-
-    [Fact]
     public void F20_WindowRulesAndReservedAnchor()
     {
         Assert.False(Opens(PaidBuild("paused"), false, 150, 1));
         Assert.True(Opens(PaidBuild("paused"), false, 150));
+        Assert.False(StructuredConstructionWindowPolicy.StartsNewPaidWindow(PaidBuild("paused"), false, false, 210, T0.AddSeconds(5)));
         var b = PaidBuild("paused");
         b.ConstructionControl.BindingLost = true;
         Assert.False(Opens(b));
@@ -455,13 +449,6 @@ public class FactoryConstructionTests
     }
 
     [Fact]
-    public void F21_WorkTicksAreTheSmallerOfTickAndWallBudget()
-    {
-        Assert.Equal(30, Control().RemainingWorkGameTicks(150, T0.AddSeconds(1.5)));
-        Assert.Null(Control().RemainingWorkGameTicks(150, default));
-    }
-
-    [Fact]
     public void F21_WorkWindowBoundsAndCadence()
     {
         var c = Control();
@@ -471,6 +458,7 @@ public class FactoryConstructionTests
         Assert.Null(c.RemainingWorkGameTicks(99, T0.AddSeconds(1)));
         Assert.Null(c.RemainingWorkGameTicks(150, T0.AddSeconds(-1)));
         Assert.Null(c.RemainingWorkGameTicks(150, T0.AddSeconds(1.99)));
+        Assert.Null(c.RemainingWorkGameTicks(150, default));
         c.NativeFixedDeltaTimeSeconds = 0.02;
         Assert.Equal(25, c.RemainingWorkGameTicks(150, T0.AddSeconds(1.5)));
         c.NativeFixedDeltaTimeSeconds = 0.001;

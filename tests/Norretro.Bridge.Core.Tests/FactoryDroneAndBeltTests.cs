@@ -211,6 +211,8 @@ public class FactoryDroneAndBeltTests
     {
         var plan = Configured();
         Assert.False(MechaResearchSupplyPolicy.ConfirmsEcho(Request(ResearchOn, "h"), plan));
+        Assert.False(MechaResearchSupplyPolicy.ConfirmsEcho(Request("disable-mecha-research-auto-supply", "h"), plan));
+        plan.PlannedMechaResearchAutoSupplyEnabled = false;
         Assert.True(MechaResearchSupplyPolicy.ConfirmsEcho(Request("disable-mecha-research-auto-supply", "h"), plan));
         plan.PlannedMechaResearchAutoSupplyEnabled = true;
         Assert.True(MechaResearchSupplyPolicy.ConfirmsEcho(Request(ResearchOn, "h"), plan));

@@ -555,6 +555,7 @@ public class SafetyVoyagerBudgetTests
         var blockers = new List<WriteBlocker> { scope, other };
         Assert.Equal(new[] { other }, VoyagerReturnOnlyRecoveryPolicy.ActionBlockers(blockers, "cancel_voyager_flight", false));
         Assert.Equal(new[] { other }, VoyagerReturnOnlyRecoveryPolicy.ActionBlockers(blockers, "save", false));
+        Assert.Equal(blockers, VoyagerReturnOnlyRecoveryPolicy.ActionBlockers(blockers, "load", false));
         Assert.Equal(new[] { other }, VoyagerReturnOnlyRecoveryPolicy.ActionBlockers(blockers, "interplanetary-flight", true));
         Assert.Equal(blockers, VoyagerReturnOnlyRecoveryPolicy.ActionBlockers(blockers, "interplanetary-flight", false));
         Assert.Equal(blockers, VoyagerReturnOnlyRecoveryPolicy.ActionBlockers(blockers, "build", true));

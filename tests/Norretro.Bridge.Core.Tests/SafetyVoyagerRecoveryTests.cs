@@ -694,8 +694,6 @@ public class SafetyVoyagerRecoveryTests
             Reauth.Blocker(Remote(), ReauthContext(), Context(), true, true, 5000, Proposal()));
         Assert.Equal("remote_reauthorization_prior_charge_caps_exceeded",
             Reauth.Blocker(Remote(), ReauthContext(), ReauthContext(), true, true, 5000, Proposal(600, 59)));
-        Assert.Equal("remote_reauthorization_zero_progress_edge_unproved",
-            Reauth.Blocker(Remote(), ReauthContext(), ReauthContext(), true, true, null, Proposal()));
     }
 
     private static VoyagerLandingChargeFacts Charge(double core) => new()

@@ -6,7 +6,7 @@ namespace Norretro.Contracts.Actions
     {
         public int? BeltEndAltitudeLevel { get; set; }
         public object? BeltEndpointPreview { get; set; }
-        public string BeltPathMode { get; set; }
+        public string BeltPathMode { get; set; } = "native_grid";
         public object? BeltRoutePreview { get; set; }
         public int? BeltStartAltitudeLevel { get; set; }
         public int BuildingItemId { get; set; }

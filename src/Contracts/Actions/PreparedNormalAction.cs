@@ -21,7 +21,7 @@ namespace Norretro.Contracts.Actions
         public DysonStructurePlan? PlannedDysonStructure { get; set; }
         public EjectorOrbitPlanSnapshot? PlannedEjectorOrbit { get; set; }
         public bool? PlannedMechaConstructionDronesEnabled { get; set; }
-        public bool PlannedMechaResearchAutoSupplyEnabled { get; set; }
+        public bool? PlannedMechaResearchAutoSupplyEnabled { get; set; }
         public bool? PlannedMechaWarperAutoSupplyEnabled { get; set; }
         public MinimalDysonTargetSnapshot? PlannedMinimalDysonTarget { get; set; }
         public NativeStackConstructionPlan? PlannedStackConstruction { get; set; }
