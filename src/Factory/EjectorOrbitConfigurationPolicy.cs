@@ -52,6 +52,7 @@ namespace Norretro.Bridge.Core.Factory
                 request.StationItemId != 0 ||
                 request.StationMaximumCount != 0 ||
                 request.StationMaximumChargePowerWatts != 0 ||
+                request.StationVesselDeliveryMinimumPercent != -1 ||
                 request.StationLocalLogic != "none" ||
                 request.StationRemoteLogic != "none" ||
                 !string.IsNullOrEmpty(request.ExpectedStationConfigurationStateHash))

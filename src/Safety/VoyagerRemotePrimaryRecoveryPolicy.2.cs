@@ -167,7 +167,7 @@ namespace Norretro.Bridge.Core.Safety
                 + "primary_remote_landed primary_successful_outbound primary_source_is_current_primary "
                 + "primary_known_floor_covers_credential primary_exact_loss_authority primary_landing_observed "
                 + "primary_accounting_nonnegative primary_source_covers_accounted primary_source_covers_landing "
-                + "primary_new_window_observed";
+                + "primary_new_window_observed primary_additional_ticks_match";
             e.NotReached(unreached.Split());
 
             // Request checks are recorded into the same evidence as the primary checks.

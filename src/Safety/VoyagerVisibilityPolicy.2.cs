@@ -64,9 +64,8 @@ namespace Norretro.Bridge.Core.Safety {
         public static bool CanViewStarPlanets(int observeLevel, bool isLocalStar, double distanceMeters, bool hasAnyFactory) {
             if (observeLevel < 0 || !IsFiniteDistance(distanceMeters)) return false;
             if (isLocalStar) return true;
-            // Level 3 returns from the distance test alone, so hasAnyFactory is consulted only
-            // below level 3.
-            if (observeLevel == 3) return distanceMeters < NearbyObservationDistanceMeters;
+            // Level 3 sees a nearby system, or any system once a factory is owned.
+            if (observeLevel == 3) return distanceMeters < NearbyObservationDistanceMeters || hasAnyFactory;
             if (observeLevel >= 4) return true;
             return hasAnyFactory;
         }

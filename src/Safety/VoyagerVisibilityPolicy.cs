@@ -103,8 +103,8 @@ namespace Norretro.Bridge.Core.Safety
         {
             if (observeLevel < 0 || !IsFiniteDistance(distanceMeters)) return false;
             if (isLocalStar) return true;
-            // At level 3 only distance decides; factories count only below level 3.
-            if (observeLevel == 3) return distanceMeters < NearbyObservationDistanceMeters;
+            // At level 3 a nearby system or any factory suffices; below level 3 only a factory.
+            if (observeLevel == 3) return distanceMeters < NearbyObservationDistanceMeters || hasAnyFactory;
             if (observeLevel >= 4) return true;
             return hasAnyFactory;
         }

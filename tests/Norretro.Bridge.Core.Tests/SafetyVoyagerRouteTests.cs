@@ -425,7 +425,8 @@ public class SafetyVoyagerRouteTests
         Assert.False(VoyagerVisibilityPolicy.EvaluatePlanet(1, false, false, false, 5e7, true, true).ObservationAllowed);
 
         Assert.True(VoyagerVisibilityPolicy.CanViewStarPlanets(3, false, 1e7, false));
-        Assert.False(VoyagerVisibilityPolicy.CanViewStarPlanets(3, false, 2e7, true));
+        Assert.False(VoyagerVisibilityPolicy.CanViewStarPlanets(3, false, 2e7, false));
+        Assert.True(VoyagerVisibilityPolicy.CanViewStarPlanets(3, false, 2e7, true));
         Assert.True(VoyagerVisibilityPolicy.CanViewStarPlanets(2, false, 2e7, true));
         Assert.True(VoyagerVisibilityPolicy.IsCatalogLimitValid(32));
         Assert.False(VoyagerVisibilityPolicy.IsCatalogLimitValid(33));
