@@ -66,8 +66,8 @@ namespace Norretro.Bridge.Core.Factory
         public static string Validate(PrepareConfigureBuildingRequest request,
             PlayerStateSnapshot player)
         {
-            string parameter = ValidateParameters(request);
-            if (parameter != null) return parameter;
+            string error = ValidateParameters(request);
+            if (error != null) return error;
             // Same binding as drone enable: version 1 only, request hash equal to the snapshot's,
             // and the snapshot hash recomputed from its fields.
             if (request.StateHashVersion != 1

@@ -68,11 +68,11 @@ namespace Norretro.Bridge.Core.Factory
             if (remaining.SelectMany(node => node.ConsumerIds).Any(preservedConsumers.Contains))
                 throw new ArgumentException("Native wind unlink would leave consumer coverage outside its neighboring power nodes.");
             var components = Components(remaining);
-            var affectedNodes = new HashSet<int>(remaining.Where(node => node.NetworkId == target.NetworkId)
+            var oldNetworkNodeIds = new HashSet<int>(remaining.Where(node => node.NetworkId == target.NetworkId)
                                                           .Select(node => node.NodeId));
             // Only components holding nodes from the target's old network count toward the split
             // limit; all components together must still fit the network limit.
-            if (components.Count(group => group.NodeIds.Any(affectedNodes.Contains)) > MaximumNativeSplitComponents ||
+            if (components.Count(group => group.NodeIds.Any(oldNetworkNodeIds.Contains)) > MaximumNativeSplitComponents ||
                 components.Count > MaximumNetworks)
                 throw new ArgumentException("The projected wind removal exceeds native network split limits.");
             var inherited = components.SelectMany(group => group.ConsumerIds).ToList();
@@ -81,7 +81,7 @@ namespace Norretro.Bridge.Core.Factory
                 throw new ArgumentException("Consumer membership spans multiple projected power components.");
             // Example: the target serves consumers 5 and 9 and a neighbor also serves 9, so only 5
             // is disconnected and joins the unpowered list.
-            var disconnectedConsumerIds = ((IEnumerable<int>)target.ConsumerIds).Except(inherited).OrderBy(id => id).ToList();
+            var disconnectedConsumerIds = target.ConsumerIds.Except(inherited).OrderBy(id => id).ToList();
             return new WindPowerProjection
             {
                 Target = target,

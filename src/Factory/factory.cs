@@ -94,7 +94,7 @@ public sealed class StructuredConstructionBinding
         if(Steps==null||Steps.Any(s=>s==null)||Endpoints==null||Endpoints.Any(e=>e==null))
             throw new System.IO.InvalidDataException("Invalid structured provenance collections.");
         var hash=CanonicalStateHash.Combine("structured-native-construction-v1",Kind,JourneyId,NativePlanHash,ResourceNodeId,ResourceStateHash,SourceObjectId,DestinationObjectId,
-            CanonicalStateHash.Combine("connections",Steps.Select(s=>(object)s.Hash()).ToArray()),CanonicalStateHash.Combine("endpoints",Endpoints.Select(e=>(object)e.Hash()).ToArray()));
+            CanonicalStateHash.Combine("connections",Steps.Select(s=>s.Hash()).ToArray()),CanonicalStateHash.Combine("endpoints",Endpoints.Select(e=>e.Hash()).ToArray()));
         // An optional part wraps the base hash only when present, so an absent part leaves the
         // hash unchanged. Wrapping order is empty-belt source, then stack, and swapping them
         // changes every hash.
