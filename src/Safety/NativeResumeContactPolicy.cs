@@ -153,7 +153,7 @@ namespace Norretro.Bridge.Core.Safety
             NativeResumeContactFacts f,
             string stage = "load_preflight_before_first_frame")
         {
-            var stop = CommonBlocker(f, stage, out var detail);
+            var stop = CommonBlocker(f, stage, out _);
             if (stop is not null) return stop;
             // Stops at the first failed predicate. DecisionFailure keeps that evidence so a later
             // Reject with the same code reuses it.

@@ -36,7 +36,7 @@ namespace Norretro.Bridge.Core.Safety
         {
             Bound(_sample.Values.Count, _sample.Values.ContainsKey(name));
             // Non-finite numbers are stored as null, so a snapshot never carries NaN or infinity.
-            _sample.Values[name] = value.HasValue && !double.IsNaN(value.Value) && !double.IsInfinity(value.Value) ? value : (double?)null;
+            _sample.Values[name] = value.HasValue && !double.IsNaN(value.Value) && !double.IsInfinity(value.Value) ? value : null;
         }
 
         public void Observe(string name, bool? value)

@@ -46,12 +46,12 @@ namespace Norretro.Bridge.Core.Safety
             if (!f.NativeSailBranchBound || !f.ManualInputAndNavigationExcluded ||
                 !f.NativeInputAffinitiesBound)
                 return Fail("native_sail_tick_branch_unproved");
-            // Finite here also requires values of at least 0, so negative inputs fail. Distance
+            // KnownNonnegative requires values of at least 0, so negative inputs fail. Distance
             // and radius are checked only when a body is present.
             if (!new[] { f.ThrustPowerPerAcceleration, f.ConsumptionRatio,
                     f.NativeEnergyScale, f.RelativeHomeSpeed,
                     f.HomeToLocalBodyVelocity, f.MaximumSailSpeed,
-                    f.GravityUpper, f.IndependentEnergyPerTick }.All(Finite) ||
+                    f.GravityUpper, f.IndependentEnergyPerTick }.All(KnownNonnegative) ||
                 f.ConsumptionRatio <= 0 || f.MaximumSailSpeed <= 0 ||
                 f.MaximumSailSpeed > 1e7 ||
                 f.RelativeHomeSpeed > 1e7 || f.HomeToLocalBodyVelocity > 1e7)
@@ -80,7 +80,7 @@ namespace Norretro.Bridge.Core.Safety
             double gravityPerTick = 0d;
             if (f.BodyKind != "none")
             {
-                if (!Finite(f.BodyDistance) || !Finite(f.BodyRadius) ||
+                if (!KnownNonnegative(f.BodyDistance) || !KnownNonnegative(f.BodyRadius) ||
                     f.BodyDistance <= 0 || f.BodyRadius <= 0)
                     return Fail("native_sail_tick_geometry_unproved");
                 double distance = f.BodyDistance.Value;
@@ -124,7 +124,7 @@ namespace Norretro.Bridge.Core.Safety
         internal static NativeSailTickEnergyDecision Fail(string code)
             => new NativeSailTickEnergyDecision { Blocker = code };
 
-        internal static bool Finite(double? v)
+        internal static bool KnownNonnegative(double? v)
             => v != null && v.Value >= 0d && !double.IsNaN(v.Value) &&
                !double.IsInfinity(v.Value);
     }

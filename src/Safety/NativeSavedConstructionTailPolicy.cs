@@ -39,9 +39,7 @@ namespace Norretro.Bridge.Core.Safety
                 MaximumDistanceMeters > (anchorRadius + 2.8d) / 4d)
                 return false;
             var predicted = NativeConstructionDroneReservePolicy.PredictCopiedOrdinaryStep(f);
-            // The cast to object compares by reference, so any overloaded == on the snapshot is
-            // bypassed.
-            if ((object)predicted == null) return false;
+            if (predicted == null) return false;
             double currentDistance = Distance(
                 f.Position.X, f.Position.Y, f.Position.Z, fixedEject);
             double nextDistance = Distance(
@@ -62,8 +60,7 @@ namespace Norretro.Bridge.Core.Safety
             // 12 m/s from 1 m, the next distance must be at most 0.9233.
             if (currentDistance >= 2d * nativeMove)
                 return nextDistance + 0.01d <= currentDistance - nativeMove / 3d;
-            // When near, the next distance must be at most 0.75 * current + 0.03. From 0.3 m that
-            // is 0.255.
+            // When near, the next distance must be at most 0.75 * current + 0.03.
             return nextDistance + 0.01d <= 0.75d * currentDistance + 0.04d;
         }
 

@@ -51,9 +51,9 @@ namespace Norretro.Bridge.Core.Safety
             => readback.EvidenceVersion == 1 && readback.NativeNavigationStarted &&
                 readback.NativeFlyObserved && readback.NativeArrivalObserved &&
                 readback.NativeNavigationReleased &&
-                ((readback.MovementState == "Walk" ||
+                (readback.MovementState == "Walk" ||
                   readback.MovementState == "Drift" ||
-                  readback.MovementState == "Fly")) &&
+                  readback.MovementState == "Fly") &&
                 readback.NativeGameTicks >= 0 &&
                 readback.NativeGameTicks <= MaximumGameTicks &&
                 Finite(tolerance) && tolerance >= 3f && tolerance <= 5f &&

@@ -23,11 +23,11 @@ namespace Norretro.Bridge.Core.Safety
         public static string ValidateCandidate(PrepareOwnedWorldResumeRequest r, long knownProgress, string nativeVersion, OwnedSavePrefixEvidence source)
         {
             // The request is re-checked here, so a candidate never passes on a rejected request.
-            var g = ValidateRequest(r);
+            var requestError = ValidateRequest(r);
             // The expected tick equals the floor, so the save must sit exactly at the disclosed
             // floor and also reach known progress. Floor 500 with known progress 480 passes, but
             // with 520 it fails.
-            return g != null ? g : source.MatchesExpectedIdentity && source.Peaceful && source.GameVersion == nativeVersion
+            return requestError != null ? requestError : source.MatchesExpectedIdentity && source.Peaceful && source.GameVersion == nativeVersion
                && source.GameTick == r.ExpectedRecoveryGameTick && source.GameTick >= knownProgress
                 ? null : "The complete fixed LastExit must be the exact owned, current-version peaceful source covering all known progress.";
         }
@@ -68,8 +68,8 @@ namespace Norretro.Bridge.Core.Safety
         }
         public static string ValidateCandidate(PrepareOwnedWorldResumeRequest r, long knownProgress, string currentVersion, OwnedSavePrefixEvidence source)
         {
-            var g = ValidateRequest(r);
-            if (g != null) return g;
+            var requestError = ValidateRequest(r);
+            if (requestError != null) return requestError;
             if (!source.MatchesExpectedIdentity || !source.Peaceful || source.GameVersion != currentVersion)
                 return "The complete saved primary must prove its exact owned identity, peaceful mode and current Native version.";
             // Both approved ticks must still equal live known progress and the save's actual tick.

@@ -127,5 +127,5 @@ namespace Norretro.Bridge.Core.Safety
             p.UserConfirmationRequired && !p.CommitAllowedNow && p.RecoveryEvidenceVersion >= 1 && p.OriginalJourneyDeadlineUtc.HasValue &&
             !string.IsNullOrEmpty(p.PlanToken) && p.CandidateGameTick.HasValue && p.CandidateGameTick.Value == p.MinimumGameTick &&
             OwnedWorldRecoveryPolicy.IsCanonicalFingerprint(p.ConfirmationDigest) && p.ConfirmationPrompt != null && p.ConfirmationPrompt.Contains(Disclosure);
-    } // [VoyagerLegacyLocalMoveUnknownPolicy]
+    }
 }

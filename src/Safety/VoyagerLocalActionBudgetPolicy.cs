@@ -86,12 +86,12 @@ namespace Norretro.Bridge.Core.Safety
                 // and the reserve is ceilinged, so rounding only ever makes the deadline earlier.
                 DateTimeOffset workUpper = nowUtc.AddTicks((long)Math.Floor(
                     workGameTicks * TimeSpan.TicksPerMillisecond * 1000d / 60d));
-                long totalReserveTicks = checked(returnReserveGameTicks + stopTailGameTicks);
-                long totalReserveGameTicks = (long)Math.Ceiling(
-                    totalReserveTicks * TimeSpan.TicksPerMillisecond * 1000d / 60d);
+                long totalReserveGameTicks = checked(returnReserveGameTicks + stopTailGameTicks);
+                long totalReserveDotNetTicks = (long)Math.Ceiling(
+                    totalReserveGameTicks * TimeSpan.TicksPerMillisecond * 1000d / 60d);
                 // For example, reserve 3600 plus tail 13 gives 3613 game ticks, ceil(3613 ×
                 // 166,666.67) = 602,166,667 .NET ticks, about 60.2 s before the journey deadline.
-                DateTimeOffset reserveUpper = journeyDeadlineUtc.AddTicks(-totalReserveGameTicks);
+                DateTimeOffset reserveUpper = journeyDeadlineUtc.AddTicks(-totalReserveDotNetTicks);
                 DateTimeOffset candidate = workUpper < reserveUpper ? workUpper : reserveUpper;
                 // If the earlier bound is not after now, no work time is left. An AddTicks result
                 // out of range is caught below and also gives null.
@@ -166,5 +166,5 @@ namespace Norretro.Bridge.Core.Safety
         {
             return new VoyagerLocalActionBudgetDecision { BlockerCode = code };
         }
-    } // [VoyagerLocalActionBudgetPolicy]
+    }
 }

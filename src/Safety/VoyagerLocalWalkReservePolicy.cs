@@ -93,9 +93,8 @@ namespace Norretro.Bridge.Core.Safety
                     ((physicsSpeed * (f.IncludePotentialWaterDrift ? 2d : 1d)) / f.WalkSpeed.Value) *
                     Math.Max(1d, physicsSpeed * (f.IncludePotentialWaterDrift ? 2d : 1d) / 6d) *
                     f.ReactorConsumptionRatio.Value,
-                costMultiplier = f.ReactorConsumptionRatio.Value,
                 mechaWatts = walkWatts + (f.MiningPowerWatts.Value + f.OtherWorkPowerWatts.Value) *
-                    costMultiplier;
+                    f.ReactorConsumptionRatio.Value;
             if (f.IncludePotentialWaterDrift)
             {
                 double? drift = CalculatePotentialDriftPowerUpperBound(f.NativeThrustPowerPerAcceleration,
@@ -141,10 +140,10 @@ namespace Norretro.Bridge.Core.Safety
             double gmc = 6.4e13d * starMass.Value * 1.3538551990520382e-06;
             if (!Finite(gmc)) return null;
             gmc *= 4d;
-            double cubeLower = starPhysicsRadius.Value * starPhysicsRadius.Value;
-            if (!Finite(gmc) || !Finite(cubeLower) || cubeLower <= 0d) return null;
+            double radiusSquared = starPhysicsRadius.Value * starPhysicsRadius.Value;
+            if (!Finite(gmc) || !Finite(radiusSquared) || radiusSquared <= 0d) return null;
             // The star term is the scaled mass divided by the square of the physics radius.
-            double starBound = gmc / cubeLower;
+            double starBound = gmc / radiusSquared;
             if (!Finite(starBound)) return null;
             // Accepted only if 1000 + total still fits a finite float, since the drift force is
             // computed in float.
@@ -196,5 +195,5 @@ namespace Norretro.Bridge.Core.Safety
         /// Negative values count as not finite, so Known means present, finite and non-negative.
         /// </summary>
         private static bool Finite(double value) { return !double.IsNaN(value) && !double.IsInfinity(value) && value >= 0d; }
-    } // [VoyagerLocalWalkReservePolicy]
+    }
 }

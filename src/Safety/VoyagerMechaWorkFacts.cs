@@ -15,5 +15,5 @@ namespace Norretro.Bridge.Core.Safety
         public int[] ResearchBufferPointCounts { get; set; }
         public List<VoyagerQueuedResearchFacts> QueuedResearch { get; set; }
         public bool ResearchQueuePaused { get; set; }
-    } // [VoyagerMechaWorkFacts]
+    }
 }

@@ -126,15 +126,15 @@ public sealed class VoyagerActiveMoveGroundGapPolicy
             || workTicks is < 0 or > 1 || tailTicks is < 1 or > 13
             || j.NowUtc == default || j.JourneyDeadlineUtc == default
             || !Finite(requiredCleanupWallSeconds) || !Finite(f.StopWallPatienceSeconds)
-            || f.StopWallPatienceSeconds < 1.0 || f.StopWallPatienceSeconds > 5.0
+            || f.StopWallPatienceSeconds < 1.0 || f.StopWallPatienceSeconds > MaximumStopWallPatienceSeconds
             || requiredCleanupWallSeconds > f.StopWallPatienceSeconds + (1.0 / 60.0))
             return false;
         // Decimal keeps the sum from overflowing long. For example, spent 1000, landed 4900,
         // current 5000, 1 work tick, 13 tail ticks and reserve 3600 give 4714, which must not
         // exceed MaximumGameTicks.
         var nominal = (decimal)j.SpentGameTicks
-            + (decimal)j.CurrentGameTick - j.LastLandedGameTick.Value
-            + workTicks + tailTicks + (decimal)j.ReturnReserveGameTicks;
+            + j.CurrentGameTick - j.LastLandedGameTick.Value
+            + workTicks + tailTicks + j.ReturnReserveGameTicks;
         // Reserve ticks are converted to wall time at 60 per second, so 3600 ticks need 60 s plus
         // cleanup, strictly before the deadline.
         return nominal <= j.MaximumGameTicks

@@ -102,7 +102,7 @@ public static class VoyagerRemoteIdleAdmissionPolicy
         }
         // A stop is priced at 13 native ticks; the same count is passed to CanFund below, so the
         // two must change together.
-        var stopCore = move.PerNativeTickEnergyJoules!.Value * 13d;
+        var stopCore = move.PerNativeTickEnergyJoules!.Value * VoyagerLocalWalkReservePolicy.StopGameTicks;
         var stopLoaded = journey.LockedReturnFloorJoules!.Value + stopCore;
         evidence.Number("stop_core_required_j", stopCore);
         evidence.Number("stop_loaded_required_j", stopLoaded);
@@ -114,7 +114,7 @@ public static class VoyagerRemoteIdleAdmissionPolicy
         if (!evidence.Require("loaded_stop_funded", journey.AvailableLoadedEnergyJoules >= stopLoaded))
             return Fail("remote_idle_loaded_stop_reserve_insufficient");
         if (!evidence.Require("native_stop_funding", VoyagerLocalWalkReservePolicy.CanFund(facts.CoreEnergyJoules, journey.AvailableLoadedEnergyJoules,
-                journey.LockedReturnFloorJoules, move.PerNativeTickEnergyJoules, 13)))
+                journey.LockedReturnFloorJoules, move.PerNativeTickEnergyJoules, VoyagerLocalWalkReservePolicy.StopGameTicks)))
         {
             return Fail("remote_idle_stop_reserve_unproved");
         }

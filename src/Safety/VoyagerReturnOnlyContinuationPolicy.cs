@@ -32,13 +32,13 @@ public static class VoyagerReturnOnlyContinuationPolicy
         PreparedOwnedWorldResumePlan p,
         DateTimeOffset now)
     {
-        const string code = "return_only_continuation_echo";
-        var e = new NativeResumeDecisionEvidence(code, null, now, true);
-        var x = p?.ReturnOnlyContinuation;
+        const string stage = "return_only_continuation_echo";
+        var e = new NativeResumeDecisionEvidence(stage, null, now, true);
+        var preview = p?.ReturnOnlyContinuation;
         e.Number("requested_source_tick", r.ExpectedRecoveryGameTick);
-        e.Number("returned_source_tick", x?.SourceGameTick);
-        e.Number("original_task_maximum_ticks", x?.OriginalMaximumGameTicks);
-        e.Number("remaining_task_ticks", x?.RemainingGameTicks);
+        e.Number("returned_source_tick", preview?.SourceGameTick);
+        e.Number("original_task_maximum_ticks", preview?.OriginalMaximumGameTicks);
+        e.Number("remaining_task_ticks", preview?.RemainingGameTicks);
         // This is null when the plan has no deadline. It is negative once the deadline has passed.
         e.Number("remaining_wall_seconds",
             p?.EffectiveRecoveryDeadlineUtc is { } deadline
@@ -82,31 +82,31 @@ public static class VoyagerReturnOnlyContinuationPolicy
                     && !p.CommitAllowedNow
                     && OwnedWorldRecoveryPolicy.IsCanonicalFingerprint(p.ConfirmationDigest))),
             ("typed_return_preview_observed",
-                p is null ? null : (bool?)(x is not null)),
+                p is null ? null : (bool?)(preview is not null)),
             ("original_task_observed",
-                x is null ? null : (bool?)(!string.IsNullOrWhiteSpace(x.OriginalTaskId))),
+                preview is null ? null : (bool?)(!string.IsNullOrWhiteSpace(preview.OriginalTaskId))),
             ("exact_preview_source_tick",
-                x is null ? null : (bool?)(x.SourceGameTick == r.ExpectedRecoveryGameTick)),
+                preview is null ? null : (bool?)(preview.SourceGameTick == r.ExpectedRecoveryGameTick)),
             ("original_tick_cap",
-                x is null ? null : (bool?)(x.OriginalMaximumGameTicks >= 5401
-                    && x.OriginalMaximumGameTicks <= 54000)),
+                preview is null ? null : (bool?)(preview.OriginalMaximumGameTicks >= VoyagerReturnOnlyRecoveryPolicy.MinimumTotalGameTicks
+                    && preview.OriginalMaximumGameTicks <= VoyagerReturnOnlyRecoveryPolicy.MaximumGameTicks)),
             ("remaining_original_ticks",
-                x is null ? null : (bool?)(x.RemainingGameTicks > 0
-                    && x.RemainingGameTicks <= x.OriginalMaximumGameTicks
-                    && !x.NewTicksGranted)),
+                preview is null ? null : (bool?)(preview.RemainingGameTicks > 0
+                    && preview.RemainingGameTicks <= preview.OriginalMaximumGameTicks
+                    && !preview.NewTicksGranted)),
             ("original_task_window_observed",
-                x is null ? null : (bool?)(x.OriginalDeadlineUtc != default
-                    && x.OriginalDeadlineUtc.Offset == TimeSpan.Zero)),
+                preview is null ? null : (bool?)(preview.OriginalDeadlineUtc != default
+                    && preview.OriginalDeadlineUtc.Offset == TimeSpan.Zero)),
             ("effective_window_observed",
                 (bool?)(p?.EffectiveRecoveryDeadlineUtc.HasValue)),
             ("exact_effective_window",
-                x is null || p is null ? null
-                    : (bool?)(x.EffectiveDeadlineUtc == p.EffectiveRecoveryDeadlineUtc
+                preview is null || p is null ? null
+                    : (bool?)(preview.EffectiveDeadlineUtc == p.EffectiveRecoveryDeadlineUtc
                     && (r.RecoveryDeadlineUtc is null
-                        || x.EffectiveDeadlineUtc == r.RecoveryDeadlineUtc))),
+                        || preview.EffectiveDeadlineUtc == r.RecoveryDeadlineUtc))),
             ("exact_wall_authority_disclosure",
-                x is null ? null : (bool?)(
-                    x.NewWallAuthorityRequired
+                preview is null ? null : (bool?)(
+                    preview.NewWallAuthorityRequired
                         == r.RecoveryDeadlineUtc.HasValue)),
             ("no_other_recovery_authority",
                 p is null ? null : (bool?)(!p.OpensSavedWorldOnly
@@ -159,8 +159,8 @@ public static class VoyagerReturnOnlyContinuationPolicy
     /// </summary>
     public static NativeResumeFailureSnapshot RequestFailure(PrepareOwnedWorldResumeRequest r)
     {
-        const string code = "return_only_continuation_request";
-        var e = new NativeResumeDecisionEvidence(code, null, null, true);
+        const string stage = "return_only_continuation_request";
+        var e = new NativeResumeDecisionEvidence(stage, null, null, true);
         e.Number("expected_source_tick", r.ExpectedRecoveryGameTick);
         e.Number("requested_charge_ticks", r.MaximumChargeGameTicks);
         e.Number("requested_charge_seconds", r.MaximumChargeWallSeconds);
@@ -315,8 +315,8 @@ public static class VoyagerReturnOnlyContinuationPolicy
         // EchoFailure. If remaining is null, the second check fails.
         if (!e.Require(
                 "original_task_cap",
-                f.OriginalMaximumGameTicks >= 5401
-                && f.OriginalMaximumGameTicks <= 54000)
+                f.OriginalMaximumGameTicks >= VoyagerReturnOnlyRecoveryPolicy.MinimumTotalGameTicks
+                && f.OriginalMaximumGameTicks <= VoyagerReturnOnlyRecoveryPolicy.MaximumGameTicks)
             || !e.Require(
                 "remaining_return_ticks",
                 remaining.HasValue && flightTicks >= 3600))
