@@ -17,7 +17,7 @@ namespace Norretro.Bridge.Core.Safety
         /// ticks gives 480, raised to 600.
         /// </summary>
         public static int? EffectiveOutboundSeconds(long flightTicks,long surfaceWorkTicks,int? explicitSeconds)
-        { if(flightTicks<7200||flightTicks>108000||surfaceWorkTicks<0||surfaceWorkTicks>5184000||!ValidExplicit(explicitSeconds)) throw new ArgumentOutOfRangeException(nameof(surfaceWorkTicks)); if(explicitSeconds.HasValue||surfaceWorkTicks==0) return explicitSeconds; var value=Math.Ceiling((flightTicks+(double)surfaceWorkTicks)/60d*2+120); return (int)Math.Min(86400,Math.Max(600,value)); }
+        { if(flightTicks<7200||flightTicks>108000||surfaceWorkTicks<0||surfaceWorkTicks>5184000||!ValidExplicit(explicitSeconds)) throw new ArgumentOutOfRangeException(nameof(surfaceWorkTicks)); if(explicitSeconds.HasValue||surfaceWorkTicks==0) return explicitSeconds; var value=Math.Ceiling((flightTicks+(double)surfaceWorkTicks)/60d*2+120); return (int)Math.Min(MaximumExplicitSeconds,Math.Max(MinimumExplicitSeconds,value)); }
         /// <summary>
         /// Default window: 108000 ticks gives 3600 + 120 = 3720 s.
         /// </summary>

@@ -166,7 +166,7 @@ namespace Norretro.Bridge.Core.Safety
             double warpDistance = 0d;
             // Each latency tick pushes the state up, capped at 1, so the decay below never starts
             // lower than the input state.
-            for (int i = 0; i < controlLatencyGameTicks; i++) state = Math.Min(1f, state + 0.0055655558f);
+            for (int i = 0; i < controlLatencyGameTicks; i++) state = Math.Min(1f, state + VoyagerRouteBudgetPolicy.NativeWarpStateRisePerTick);
             // Latency ticks are charged at full maxWarpSpeed with 60 ticks per second, e.g. 2
             // ticks at 6000 m/s give 6000 * 2/60 = 200 m.
             warpDistance += maxWarpSpeed * (controlLatencyGameTicks / 60d);
@@ -186,10 +186,10 @@ namespace Norretro.Bridge.Core.Safety
             // Adds an absolute 1e-6 m floor or a 1e-12 relative margin, whichever is larger. For
             // example, 1000 m becomes 1000.000001 m. A zero sum stays zero, but clearance must
             // still be positive.
-            var margin = rawSum == 0d ? 0d : rawSum + Math.Max(1e-6, rawSum * 1e-12);
+            var upperBound = rawSum == 0d ? 0d : rawSum + Math.Max(1e-6, rawSum * 1e-12);
             // A nonzero state here means the decay cap ran out. Infinite or NaN distances mean
             // maxWarpSpeed was too large to integrate.
-            if (state != 0f || !FiniteNonnegative(warpDistance) || !FiniteNonnegative(ordinaryDistance) || !FiniteNonnegative(margin))
+            if (state != 0f || !FiniteNonnegative(warpDistance) || !FiniteNonnegative(ordinaryDistance) || !FiniteNonnegative(upperBound))
             {
                 result.BlockerCode = "warp_exit_bound_overflow";
                 return result;
@@ -199,7 +199,7 @@ namespace Norretro.Bridge.Core.Safety
             result.NativeDecayGameTicks = nativeTicks;
             result.WarpDistanceUpperBoundMeters = warpDistance;
             result.OrdinaryCoastUpperBoundMeters = ordinaryDistance;
-            result.DistanceUpperBoundMeters = margin;
+            result.DistanceUpperBoundMeters = upperBound;
             return result;
         }
 

@@ -29,7 +29,7 @@ public sealed class VoyagerWarpEntryFacts
     /// <summary>
     /// Defaults to two game ticks between issuing a control and the game applying it.
     /// </summary>
-    public int ControlLatencyGameTicks { get; set; } = 2;
+    public int ControlLatencyGameTicks { get; set; } = VoyagerWarpControlPolicy.DefaultControlLatencyGameTicks;
     public bool OwnedBindingVerified { get; set; }
     public bool ExclusiveBindingVerified { get; set; }
     public bool FactsFresh { get; set; }

@@ -40,7 +40,7 @@ public static class WalkingRoutePlanner
         int planetId, Vector3Snapshot? requestedTarget = null)
     {
         var preview = response?.WalkingRoutePreview;
-        var geometry = response?.WalkingRoutePreview?.Geometry;
+        var geometry = preview?.Geometry;
         // Only a read-only preview counts: no commit allowed, no plan token, evidence version 1,
         // same session and planet.
         if (response is null || response.CommitAllowedNow || !string.IsNullOrEmpty(response.PlanToken) ||
@@ -66,16 +66,16 @@ public static class WalkingRoutePlanner
             return new List<Vector3Snapshot>();
         var origin = new MovementVector(geometry.Origin);
         var target = new MovementVector(geometry.EffectiveTarget);
-        var upper = origin.Unit;
+        var up = origin.Unit;
         // Horizontal direction toward the target, with the radial parts of both points removed.
         // The fallbacks cover a target straight above or below, and an up axis parallel to z.
-        var tangent = (target - upper * MovementVector.Dot(target, upper) -
-                       origin + upper * MovementVector.Dot(origin, upper)).Unit;
+        var tangent = (target - up * MovementVector.Dot(target, up) -
+                       origin + up * MovementVector.Dot(origin, up)).Unit;
         if (tangent.Length < 0.5)
-            tangent = MovementVector.Cross(upper, new MovementVector(0, 0, 1)).Unit;
+            tangent = MovementVector.Cross(up, new MovementVector(0, 0, 1)).Unit;
         if (tangent.Length < 0.5)
-            tangent = MovementVector.Cross(upper, new MovementVector(1, 0, 0)).Unit;
-        var sideways = MovementVector.Cross(upper, tangent).Unit;
+            tangent = MovementVector.Cross(up, new MovementVector(1, 0, 0)).Unit;
+        var sideways = MovementVector.Cross(up, tangent).Unit;
         var result = new List<Vector3Snapshot> { geometry.Origin, geometry.EffectiveTarget };
         void Add(MovementVector position)
         {
@@ -104,13 +104,13 @@ public static class WalkingRoutePlanner
             // 64.
             if (result.Count + 4 > MaximumNodes) break;
             var relative = new MovementVector(obstacle.Centre) - origin;
-            var radialExtent = ProjectedExtent(obstacle, sideways) + clear;
+            var lateralExtent = ProjectedExtent(obstacle, sideways) + clear;
             var forwardExtent = ProjectedExtent(obstacle, tangent) + clear;
-            var radial = MovementVector.Dot(relative, sideways);
+            var lateral = MovementVector.Dot(relative, sideways);
             var forward = MovementVector.Dot(relative, tangent);
-            foreach (var radialOffset in new[] { -radialExtent, radialExtent })
+            foreach (var lateralOffset in new[] { -lateralExtent, lateralExtent })
                 foreach (var forwardOffset in new[] { -forwardExtent, forwardExtent })
-                    Add(origin + sideways * (radial + radialOffset) +
+                    Add(origin + sideways * (lateral + lateralOffset) +
                         tangent * (forward + forwardOffset));
         }
         return result;
@@ -359,7 +359,7 @@ public static class WalkingRoutePlanner
         // Half the gap between samples, widened by how far the body's top or bottom sweeps with
         // the angle, is subtracted so that clearance between samples is not overstated. Example:
         // arc 1.0 m, 4 intervals, height 2 m, angle 0.001 gives about 0.125 m.
-        var bodyRadius = (arc + bodyHeight * angularArc) / (2 * intervals) + 1e-4;
+        var halfSampleGap = (arc + bodyHeight * angularArc) / (2 * intervals) + 1e-4;
         // The +4 margin matches the 4 m cap on clearance below.
         var nearby = geometry.Colliders.Where(collider =>
             {
@@ -371,14 +371,14 @@ public static class WalkingRoutePlanner
                     obstacleRadius + bodyHeight + 4;
             }).ToArray();
         var clearance = 4.0;
-        for (var integer = 0; integer <= intervals; integer++)
+        for (var step = 0; step <= intervals; step++)
         {
-            var position = Interpolate(start, end, integer / (double)intervals);
+            var position = Interpolate(start, end, step / (double)intervals);
             foreach (var obstacle in nearby)
                 clearance = Math.Min(clearance, MovementGeometryMath.BodyClearance(
                     geometry, position, obstacle));
         }
-        return clearance - bodyRadius;
+        return clearance - halfSampleGap;
     }
 
     /// <summary>
