@@ -80,7 +80,7 @@ public sealed class PausedOwnedSaveBinding
     /// Only the first failure is kept. Later failures are ignored.
     /// </summary>
     internal void RetainFailure(NativeResumeFailureSnapshot failure) => _failure ??= failure.Copy();
-    public void RecordNativeSaveFailure(NativeResumeFailureSnapshot cut) => RetainFailure(cut);
+    public void RecordNativeSaveFailure(NativeResumeFailureSnapshot failure) => RetainFailure(failure);
     /// <summary>
     /// The quarantine blocker is dropped only when exactly one blocker matches this observation's
     /// reason. Otherwise the list is returned unchanged.

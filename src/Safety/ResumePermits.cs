@@ -35,8 +35,8 @@ public sealed class PausedSavedSpacePermit {
 public sealed class PausedSavedSpacePoseGuard {
     private readonly object _world, _player, _controller; private readonly long _tick; private bool _invalidated;
     public string Fingerprint { get; }
-    private PausedSavedSpacePoseGuard(object world,object player,object controller,long tick,string pose){
-        _world=world;_player=player;_controller=controller;_tick=tick;Fingerprint=pose;
+    private PausedSavedSpacePoseGuard(object world,object player,object controller,long tick,string fingerprint){
+        _world=world;_player=player;_controller=controller;_tick=tick;Fingerprint=fingerprint;
     }
     public static PausedSavedSpacePoseGuard Capture(object world,object player,object controller,long savedTick,
         long currentTick,string movement,NativeSpaceTransitSnapshot pose){
@@ -119,8 +119,8 @@ public static class ProductionResetPolicy {
             if(b.RawCount==0)continue;
             if(!merged.TryGetValue(b.ItemId,out var m))merged[b.ItemId]=m=new Norretro.Contracts.Actions.ProductionReturnItem
                 {ItemId=b.ItemId};
-            // Totals are summed in long and checked before the int casts. For lab-research-whole a
-            // raw count of 7200 becomes 7200/3600 = 2 items.
+            // Totals are summed in int, then widened to long and checked before the int casts. For
+            // lab-research-whole a raw count of 7200 becomes 7200/3600 = 2 items.
             long c=m.Count+b.RawCount/unit,i=m.Inc+b.RawInc/unit;
             // Repeats of one item must report the same stack size, or the slot count below would
             // depend on which buffer came last.
@@ -227,7 +227,7 @@ public sealed class SavedWorldOpenGuard {
     public bool MatchesObservedPausedSource(object world,long tick,bool nativePaused)=>LoadObserved&&!Completed
         &&_failure==null&&world==_world&&world!=null&&tick==SavedTick&&nativePaused;
     public SavedWorldOpenGuard(string actionId,long savedTick)
-        {if(!Guid.TryParse(actionId,out var g)||savedTick<0)throw new ArgumentException("Exact opening action/tick required.");ActionId=actionId;SavedTick=savedTick;}
+        {if(!Guid.TryParse(actionId,out _)||savedTick<0)throw new ArgumentException("Exact opening action/tick required.");ActionId=actionId;SavedTick=savedTick;}
     public bool ObserveLoad(object world,bool? nativeCompleted,bool? nativePaused,long? tick,bool? identityMatches,
         bool? planetMatches){
         if(_failure!=null||Completed)return false;

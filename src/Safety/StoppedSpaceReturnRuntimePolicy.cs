@@ -21,7 +21,7 @@ public static NativeResumeFailureSnapshot CaptureFailure(
     string Flag(bool v) => v ? "true" : "false";
     var blocker = FirstBlocker(f);
     if (blocker == null) return null;
-    var snapshot = new NativeResumeFailureSnapshot
+    return new NativeResumeFailureSnapshot
     {
         Code = "ACTION_REJECTED",
         Stage = "stopped_space_home_return_guard",
@@ -50,15 +50,14 @@ public static NativeResumeFailureSnapshot CaptureFailure(
             ["loaded_energy_j"] = FiniteOrNull(f.LoadedEnergy),
             ["loaded_control_margin_j"] = FiniteOrNull(f.LoadedControlMargin),
             ["withdrawal_floor_j"] = FiniteOrNull(f.WithdrawalFloor),
-            ["elapsed_game_ticks"] = (double?)(f.CurrentTick - f.SourceTick),
-            ["maximum_game_ticks"] = (double?)f.MaximumTicks,
-            ["stored_warpers"] = (double?)f.StoredWarpers,
-            ["starting_warpers"] = (double?)f.StartingWarpers,
+            ["elapsed_game_ticks"] = f.CurrentTick - f.SourceTick,
+            ["maximum_game_ticks"] = f.MaximumTicks,
+            ["stored_warpers"] = f.StoredWarpers,
+            ["starting_warpers"] = f.StartingWarpers,
             ["current_star"] = f.CurrentStar,
-            ["home_star"] = (double?)f.HomeStar
+            ["home_star"] = f.HomeStar
         }
     };
-    return snapshot;
 }
 
 private static double? FiniteOrNull(double v)

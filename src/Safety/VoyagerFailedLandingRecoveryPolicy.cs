@@ -89,7 +89,7 @@ public static class VoyagerFailedLandingRecoveryPolicy
         // NaN and infinity are rejected explicitly, because NaN fails both the `<= 0` and `> 300`
         // comparisons and would otherwise slip through. Tick caps are 1..18,000 and wall seconds
         // lie in (0, 300].
-        if (r.RecoveryDeadlineUtc is not { } deadline || r.RecoveryScope != "continue_original_finite_task" ||
+        if (r.RecoveryDeadlineUtc is null || r.RecoveryScope != "continue_original_finite_task" ||
             r.MaximumChargeGameTicks is < 1 or > 18_000 ||
             double.IsNaN(r.MaximumChargeWallSeconds) || double.IsInfinity(r.MaximumChargeWallSeconds) ||
             r.MaximumChargeWallSeconds <= 0 || r.MaximumChargeWallSeconds > 300)
@@ -128,7 +128,7 @@ public static class VoyagerFailedLandingRecoveryPolicy
         // Spent ticks, the return reserve, one tick and 13 more must all fit in the original
         // maximum. Example: spent 3,500 plus reserve 3,600 plus 14 gives 7,114, which fits a 7,200
         // maximum; spent 3,590 gives 7,204 and is rejected.
-        if (spent > long.MaxValue || spent + (decimal)f.ReturnReserveGameTicks + 1 + 13 > f.MaximumGameTicks)
+        if (spent > long.MaxValue || spent + f.ReturnReserveGameTicks + 1 + 13 > f.MaximumGameTicks)
         { return Reject("failed_landing_original_return_reserve_insufficient"); }
         // The non-null deadline is guaranteed only because ValidateRequest ran above; reordering
         // these checks would let a missing deadline throw here.
@@ -170,7 +170,7 @@ public static class VoyagerFailedRemoteReauthorizationPolicy
         // Prepare must not carry confirmation or candidate ticks.
         if (r.UserConfirmedInConversation || r.MinimumRecoveryGameTick != null || r.ExpectedRecoveryGameTick != null)
         { return "Failed-remote-LastExit prepare only discloses the current context; confirmation belongs to commit and candidate ticks are Native-derived."; }
-        if (r.RecoveryDeadlineUtc is not { } deadline || r.RecoveryScope != "continue_original_finite_task" ||
+        if (r.RecoveryDeadlineUtc is null || r.RecoveryScope != "continue_original_finite_task" ||
             r.MaximumChargeGameTicks is < 1 or > 18_000 ||
             double.IsNaN(r.MaximumChargeWallSeconds) || double.IsInfinity(r.MaximumChargeWallSeconds) ||
             r.MaximumChargeWallSeconds <= 0 || r.MaximumChargeWallSeconds > 300)
@@ -270,10 +270,10 @@ public static class VoyagerLandingChargePolicy
         if (f is null) { throw new ArgumentNullException(nameof(f)); }
         // When evidence is supplied, each named check goes through evidence.Require, and its
         // result decides.
-        bool I(string name, bool value) => evidence is null ? value : evidence.Require(name, value);
-        if (!I("landing_original_flight", f.OriginalFlightActive)) { return "voyager_landing_charge_original_flight_unproved"; }
-        if (!I("landing_native_guard_fresh", f.NativeGuardFresh)) { return "voyager_landing_charge_pre_player_guard_unproved"; }
-        if (!I("landing_cost_envelope_stable", f.CostEnvelopeStable)) { return "voyager_landing_charge_cost_envelope_changed"; }
+        bool Require(string name, bool value) => evidence is null ? value : evidence.Require(name, value);
+        if (!Require("landing_original_flight", f.OriginalFlightActive)) { return "voyager_landing_charge_original_flight_unproved"; }
+        if (!Require("landing_native_guard_fresh", f.NativeGuardFresh)) { return "voyager_landing_charge_pre_player_guard_unproved"; }
+        if (!Require("landing_cost_envelope_stable", f.CostEnvelopeStable)) { return "voyager_landing_charge_cost_envelope_changed"; }
         // An environment blocker is returned verbatim, ahead of admission.
         if (f.EnvironmentBlocker is not null) { return f.EnvironmentBlocker; }
         if (f.Admission is null) { return "voyager_landing_charge_capture_unproved"; }
@@ -290,7 +290,7 @@ public static class VoyagerLandingChargePolicy
         // 1,070 give 60 stable ticks and 70 since contact. The timeout cannot be long.MaxValue
         // because a later step adds 1 to it.
         if (budget is null || f.NowUtc == default || f.ControlLeaseExpiresAtUtc <= f.NowUtc ||
-            f.ControlLeaseExpiresAtUtc - f.NowUtc > TimeSpan.FromSeconds(30) ||
+            f.ControlLeaseExpiresAtUtc - f.NowUtc > TimeSpan.FromSeconds(VoyagerControlDeadlinePolicy.ControlLeaseSeconds) ||
             minimumStableGameTicks < 1 || contactTimeoutGameTicks < minimumStableGameTicks || contactTimeoutGameTicks == long.MaxValue ||
             f.ContactAtGameTick < 0 || f.StableAtGameTick < f.ContactAtGameTick || budget.CurrentGameTick < f.StableAtGameTick ||
             (decimal)budget.CurrentGameTick - f.StableAtGameTick < minimumStableGameTicks ||
@@ -299,14 +299,13 @@ public static class VoyagerLandingChargePolicy
         // The budget projection must end exactly at the current tick, with no unaccounted ticks
         // since landing.
         if (budget.LastLandedGameTick != budget.CurrentGameTick) { return "voyager_landing_charge_accounting_projection_unproved"; }
-        if (VoyagerRecoveryWindowPolicy.ChargeBudgetBlocker(budget, f.NowUtc, budget.JourneyDeadlineUtc, evidence) is { } elapsed) { return elapsed; }
+        if (VoyagerRecoveryWindowPolicy.ChargeBudgetBlocker(budget, f.NowUtc, budget.JourneyDeadlineUtc, evidence) is { } budgetBlocker) { return budgetBlocker; }
         VoyagerLocalActionBudgetDecision budgetDecision = VoyagerLocalActionBudgetPolicy.Evaluate(budget);
         if (!budgetDecision.Proved) { return budgetDecision.BlockerCode ?? "voyager_landing_charge_full_budget_unproved"; }
-        VoyagerLocalWalkReserve movement = f.Admission.MovementReserve;
         // Missing energy readings are passed as NaN rather than zero. The call also receives the
         // ticks elapsed since contact and a limit one past the timeout.
         return VoyagerRecoveryWindowPolicy.ChargeBlocker(f.Admission.CoreEnergyJoules ?? double.NaN, f.CoreCapacityJoules,
-            budget.AvailableLoadedEnergyJoules ?? double.NaN, budget.LockedReturnFloorJoules ?? double.NaN, movement.PerNativeTickEnergyJoules ?? double.NaN,
+            budget.AvailableLoadedEnergyJoules ?? double.NaN, budget.LockedReturnFloorJoules ?? double.NaN, f.Admission.MovementReserve.PerNativeTickEnergyJoules ?? double.NaN,
             f.ReturnCoreMinimumJoules, budget.SpentGameTicks, 0, budget.MaximumGameTicks, budget.ReturnReserveGameTicks,
             budget.CurrentGameTick - f.ContactAtGameTick, contactTimeoutGameTicks + 1, 0, (f.ControlLeaseExpiresAtUtc - f.NowUtc).TotalSeconds,
             f.NowUtc, budget.JourneyDeadlineUtc, null);

@@ -49,13 +49,14 @@ public static class VoyagerReturnOnlyIdleBudget
         // 60 + 1 + 0.0167 = 61.0167 s of wall time, so the deadline must be over about 91 s away.
         return e.Require("exact_return_task", task.ExactTaskBinding)
             && e.Require("task_cap_valid",
-                task.MaximumGameTicks >= 5401 && task.MaximumGameTicks <= 54000)
+                task.MaximumGameTicks >= VoyagerReturnOnlyRecoveryPolicy.MinimumTotalGameTicks
+                && task.MaximumGameTicks <= VoyagerReturnOnlyRecoveryPolicy.MaximumGameTicks)
             && e.Require("task_tick_observed", remaining.HasValue)
             && e.Require("next601_and_stop_reserved", flight >= 3600)
             && e.Require("return_wall_reserved",
                 task.DeadlineUtc.Offset == TimeSpan.Zero
                 && facts.NowUtc != default
-                && wall > flight / 60.0 + 1 + 30.0 / 1800.0)
+                && wall > flight / 60.0 + 1 + 1.0 / 60.0)
                 ? null : e.Failure("return_only_idle_time_unproved");
     }
 
@@ -133,10 +134,11 @@ public static class VoyagerReturnOnlyIdleBudget
         double loadedRequired = facts.LockedReturnFloorJoules!.Value + coreRequired;
         e.Number("loaded_required_j", loadedRequired);
         return e.Require("contact_stop_funded",
-                fundedTicks == 14 && perTick is > 0
+                fundedTicks == NativeResumeContactPolicy.FundedTicks && perTick is > 0
                 && Known(coreRequired) == true && Known(loadedRequired) == true
                 && VoyagerLocalWalkReservePolicy.CanFund(core, facts.AvailableLoadedEnergyJoules,
-                    facts.LockedReturnFloorJoules, perTick, 13)
+                    facts.LockedReturnFloorJoules, perTick,
+                    VoyagerLocalWalkReservePolicy.StopGameTicks)
                 && core >= coreRequired
                 && facts.AvailableLoadedEnergyJoules >= loadedRequired)
             ? null : e.Failure("return_only_bootstrap_stop_reserve_unproved");

@@ -120,7 +120,7 @@ namespace Norretro.Bridge.Core.Safety
                     : "finite_native_warp_duration_and_explicit_return_recharge_v2",
                 RequiresReturnCoreRecharge = !isReturn,
                 DistanceMeters = FiniteOrZero(input.DistanceMeters),
-                DistanceLightYears = FiniteOrZero(input.DistanceMeters / 2400000),
+                DistanceLightYears = FiniteOrZero(input.DistanceMeters / VoyagerVisibilityPolicy.MetersPerLightYear),
                 ThrusterLevel = input.ThrusterLevel,
                 MaxSailSpeed = FiniteOrZero(input.MaxSailSpeed),
                 MaxWarpSpeed = FiniteOrZero(input.MaxWarpSpeed),
@@ -253,7 +253,6 @@ namespace Norretro.Bridge.Core.Safety
             // plus the landing reserve. For example, 1000 W kept for 600 ticks adds 1000 * 600 /
             // 60 = 10000 J.
             double oneLeg = upperInterval + keeping * request.MaximumWarpGameTicksPerLeg / TicksPerSecond + landingReserve;
-            double outboundEnergy = oneLeg;
             // A return leg has no further leg to fund, so it budgets only one leg.
             double returnEnergy = isReturn ? 0 : oneLeg;
             double requiredEnergy = oneLeg + returnEnergy + withdrawalReserve;
@@ -270,7 +269,7 @@ namespace Norretro.Bridge.Core.Safety
             var values = new[]
             {
                 startThreshold, upperStart, keeping, upperInterval, landingReserve, withdrawalReserve,
-                outboundEnergy, returnEnergy, requiredEnergy, available, optimisticDistance, optimisticSpeed, optimisticTicks
+                oneLeg, returnEnergy, requiredEnergy, available, optimisticDistance, optimisticSpeed, optimisticTicks
             };
             if (values.Any(value => !IsFinite(value)) || optimisticTicks >= long.MaxValue / 2)
             {
@@ -295,7 +294,7 @@ namespace Norretro.Bridge.Core.Safety
             result.BudgetComputed = true;
             result.AvailableEnergyJoules = available;
             result.RequiredEnergyJoules = requiredEnergy;
-            result.OutboundEnergyBudgetJoules = outboundEnergy;
+            result.OutboundEnergyBudgetJoules = oneLeg;
             result.ReturnEnergyBudgetJoules = returnEnergy;
             // An outbound trip carries one landing reserve per leg.
             result.LandingReserveJoules = landingReserve * (isReturn ? 1 : 2);
@@ -359,11 +358,11 @@ namespace Norretro.Bridge.Core.Safety
             double startPower, double keepingPower, double[] ramp)
         {
             double stored = 0, minimum = 0;
-            double withdrawal = input.CoreGenerationLowerBoundWatts / TicksPerSecond;
+            double generationPerTick = input.CoreGenerationLowerBoundWatts / TicksPerSecond;
             for (long tick = warpTicks - 1; tick >= 0; tick--)
             {
                 double start = tick < ramp.Length ? startPower * ramp[tick] : 0;
-                stored = (keepingPower + start) / TicksPerSecond + Math.Max(0, stored - withdrawal);
+                stored = (keepingPower + start) / TicksPerSecond + Math.Max(0, stored - generationPerTick);
                 minimum = Math.Max(minimum, stored);
             }
             // The charge at entry must also clear the strict entry gate.

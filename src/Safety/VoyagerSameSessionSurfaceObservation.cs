@@ -3,7 +3,8 @@ using System;
 namespace Norretro.Bridge.Core.Safety
 {
     /// <summary>
-    /// Binds two samples from distinct render frames within 2 s. Bound and Rejected are final.
+    /// Binds two samples from distinct render frames within 2 s. Rejected is final; Observe leaves
+    /// Bound unchanged, but Expire and Invalidate can still reject it.
     /// </summary>
     public sealed class VoyagerSameSessionSurfaceObservation
     {

@@ -241,8 +241,7 @@ namespace Norretro.Bridge.Core.Safety
             // No saved landing anchor or proved landing binding may exist, and the move must have
             // started at or after the last landing. Both start ticks are non-null by this point
             // because of earlier checks.
-            var landing = f.Funding.OriginalJourney.SavedLandingAccountingAnchorGameTick;
-            if (landing != null ||
+            if (f.Funding.OriginalJourney.SavedLandingAccountingAnchorGameTick != null ||
                 f.Funding.OriginalJourney.SavedLandingSourceBindingProved ||
                 f.Funding.OriginalJourney.LastLandedGameTick == null ||
                 move.StartedAtGameTick <
@@ -254,7 +253,7 @@ namespace Norretro.Bridge.Core.Safety
             var j = f.Funding.OriginalJourney;
             // Both original journey times must be UTC with a nonzero issue time. The deadline must
             // follow the issue time, and the issue time may not be later than this capture.
-            if (!(f.OriginalJourneyIssuedAtUtc != default) ||
+            if (f.OriginalJourneyIssuedAtUtc == default ||
                 f.OriginalJourneyIssuedAtUtc.Offset != TimeSpan.Zero ||
                 f.OriginalJourneyDeadlineUtc.Offset != TimeSpan.Zero ||
                 f.OriginalJourneyDeadlineUtc <=
