@@ -41,8 +41,9 @@ public static class VoyagerMechaWorkQuiescencePolicy {
     VoyagerMechaWorkFacts facts,
     bool allowRecipeOnlyMechaResearch = false,
     bool allowDysonLatitudeResearch = false) {
-    // Either allowance lets nonzero buffered points and required packages through. Without one,
-    // both must be zero unless the queue is paused.
+    // Either allowance lets nonzero buffered points through, and on a running queue nonzero
+    // required packages too. Without one, packages must be zero and buffered points must be zero
+    // unless the queue is paused.
     var pricedResearch = allowRecipeOnlyMechaResearch ||
                          allowDysonLatitudeResearch;
     // Null facts, an unobserved forge or history, forge tasks, or a queue over the cap or with

@@ -49,7 +49,7 @@ namespace Norretro.Bridge.Core.Safety
             double? initial = WallBudget(ticks, initialFixedDeltaSeconds);
             // The initial step only decides validity. The budget always uses the largest accepted
             // step, so 7200 ticks always yields 1801 s.
-            return initial.HasValue ? WallBudget(ticks, 0.25) : (double?)null;
+            return initial.HasValue ? WallBudget(ticks, 0.25) : null;
         }
     }
 }

@@ -115,7 +115,7 @@ namespace Norretro.Bridge.Core.Safety
             float distanceOne = Length(Subtract(eject, one));
             float distanceTwo = Length(Subtract(eject, two));
             if (!Finite(distanceOne) || !Finite(distanceTwo)) return null;
-            return Math.Max((double)distanceOne, distanceTwo);
+            return Math.Max(distanceOne, distanceTwo);
         }
 
         public static double? MaximumRaisedPoseDistance(
@@ -344,9 +344,9 @@ namespace Norretro.Bridge.Core.Safety
                 double closureFraction = ReturnClosureFraction(
                     speedMetersPerSecond, fixedToLiveEjectDistanceMeters, tallStationTarget);
                 double perTick = speedMetersPerSecond / 60.0;
-                bool largeFraction = droneDistanceMeters >= 2 * perTick;
-                double progress = largeFraction ? droneDistanceMeters : 0.75 * droneDistanceMeters;
-                if (largeFraction
+                bool twoTicksOut = droneDistanceMeters >= 2 * perTick;
+                double progress = twoTicksOut ? droneDistanceMeters : 0.75 * droneDistanceMeters;
+                if (twoTicksOut
                         ? nextDroneDistanceMeters + MaximumAnchorDisplacementMeters >
                             progress - perTick * closureFraction
                         : nextDroneDistanceMeters + MaximumAnchorDisplacementMeters > progress + 0.04)
@@ -404,11 +404,11 @@ namespace Norretro.Bridge.Core.Safety
             // near-zero vector has no direction, so the result is null.
             double magnitude = Math.Sqrt(x * x + y * y + z * z);
             if (magnitude < 0.00001f) return null;
-            float stellarDistance = currentDistance + desired;
+            float nextRadius = currentDistance + desired;
             var value = new UniversalPositionSnapshot {
-                X = x / magnitude * stellarDistance,
-                Y = y / magnitude * stellarDistance,
-                Z = z / magnitude * stellarDistance
+                X = x / magnitude * nextRadius,
+                Y = y / magnitude * nextRadius,
+                Z = z / magnitude * nextRadius
             };
             return PositionFinite(value) ? value : null;
         }

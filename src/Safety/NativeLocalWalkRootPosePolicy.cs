@@ -33,10 +33,10 @@ namespace Norretro.Bridge.Core.Safety
                 worldScale.X != scale.X || worldScale.Y != scale.X || worldScale.Z != scale.X ||
                 matrix == null || matrix.Count != 16) return null;
             var d = scale.X - 1f;
-            var cubeResidual = d * d;
+            var squaredResidual = d * d;
             // 3·(s−1)² must stay under about 1e-10, so s must be within roughly 5.8e-6 of 1. For
             // example, 0.99999 gives about 3e-10 and is rejected.
-            if (!(cubeResidual + cubeResidual + cubeResidual < 9.9999994E-11f)) return null;
+            if (!(squaredResidual + squaredResidual + squaredResidual < 9.9999994E-11f)) return null;
             for (var i = 0; i < 16; i++)
             {
                 // The diagonal indices 0, 5, 10 and 15 are the same in row-major and column-major

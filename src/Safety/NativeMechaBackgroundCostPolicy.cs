@@ -24,7 +24,7 @@ namespace Norretro.Bridge.Core.Safety
         /// True only when every fact is observed and no combat drain can run. The shield must be
         /// empty or not recharging, the laser off, the chamber and storage empty, fire rate and
         /// cost zero, and both fleets empty. Unlike BackgroundBlocker, this also requires the
-        /// shield recharge and the laser to be off.
+        /// shield to be empty or not recharging and the laser to be off.
         /// </summary>
         public static bool IndependentCombatCoreDebitsExcluded(NativeMechaBackgroundCostFacts f)
         {

@@ -110,8 +110,8 @@ namespace Norretro.Bridge.Core.Safety
             // The constant is 1/60 rounded to single precision, which is slightly above 1/60.
             // Shield speed is floored at 3, so weapon 1000001 W with speed 2 gives about 50000.05
             // J.
-            var shield = weapon * 0.01666666753590107d * Math.Max(3d, (double)f.ShieldRechargeSpeed.Value);
-            var laser = weapon * 0.01666666753590107d * 1.8d;
+            var shield = weapon * VoyagerLocalWalkReservePolicy.NativeTickSeconds * Math.Max(3d, f.ShieldRechargeSpeed.Value);
+            var laser = weapon * VoyagerLocalWalkReservePolicy.NativeTickSeconds * 1.8d;
             if (!Finite(weapon) || !Finite(shield) || !Finite(laser) || shield > MaximumDebit || laser > MaximumDebit)
                 return Blocked("native_independent_recharge_arithmetic_unproved");
             // The +1 J is added after the MaximumDebit check, so each term can reach 2^50 + 1.

@@ -30,7 +30,7 @@ namespace Norretro.Bridge.Core.Safety
    var drift=VoyagerLocalWalkReservePolicy.CalculatePotentialDriftPowerUpperBound(f.ThrustPowerPerAcceleration,f.GravityUpper,f.ConsumptionRatio);if(drift==null)return default;
    double total=hiVelocity+lowVelocity+vertical+drift.Value/60+other+f.IndependentEnergyPerTick.Value+f.PotentialJumpEnergy.Value*k;
    // A margin is added: a total of 500 gives 501.000005. A zero total yields null.
-   return !double.IsNaN(total)&&!double.IsInfinity(total)&&total>0?total*1.00000001+1:default(double?);
+   return !double.IsNaN(total)&&!double.IsInfinity(total)&&total>0?total*1.00000001+1:null;
   }
   internal static bool IsFiniteNonNegative(double? v)=>v.HasValue&&v>=0&&!double.IsNaN(v.Value)&&!double.IsInfinity(v.Value);
  }
@@ -40,7 +40,7 @@ namespace Norretro.Bridge.Core.Safety
   /// Probing requires a native sphere miss and all hits on layer 31. Every hit must be a current
   /// solid mesh or a current ocean trigger sphere, with at least one solid.
   /// </summary>
-  public static bool MayProbe(NativePlanetTerrainPhysicsSnapshot s)=>s.State=="observed"&&s.Complete&&!s.Truncated&&s.NativeGroundSphereHit==false&&s.RootLayer==31&&s.BodyLayer==31&&s.FootOverlapComplete==true&&s.FootHitDetailsComplete==true&&s.FootOverlapCount is > 0 and <= 256&&s.FootHits!=null&&s.FootHits.Count==s.FootOverlapCount&&s.FootHits.Any(Solid)&&s.FootHits.All(h=>Solid(h)||Ocean(h));
+  public static bool MayProbe(NativePlanetTerrainPhysicsSnapshot s)=>s.State=="observed"&&s.Complete&&!s.Truncated&&s.NativeGroundSphereHit==false&&s.RootLayer==31&&s.BodyLayer==31&&s.FootOverlapComplete==true&&s.FootHitDetailsComplete==true&&s.FootOverlapCount is > 0 and <= NativeTerrainObservationPolicy.MaximumSurfaceColliders&&s.FootHits!=null&&s.FootHits.Count==s.FootOverlapCount&&s.FootHits.Any(Solid)&&s.FootHits.All(h=>Solid(h)||Ocean(h));
   static bool Common(NativeTerrainFootHitPhysicsSnapshot h)=>h.State=="observed"&&h.Enabled==true&&h.ActiveInHierarchy==true&&h.Layer==31&&h.SameDefaultPhysicsScene==true&&h.UnknownOwner==false;
   static bool Solid(NativeTerrainFootHitPhysicsSnapshot h)=>Common(h)&&h.Type=="mesh"&&h.IsTrigger==false&&h.IsCurrentSurface==true&&h.CurrentSurfaceUnityMatchCount==1&&h.UniqueSurfaceIndex is >=0&&h.SharedMeshPresent==true;
   static bool Ocean(NativeTerrainFootHitPhysicsSnapshot h)=>Common(h)&&h.Type=="sphere"&&h.IsTrigger==true&&h.SameCurrentOcean==true&&h.SameCurrentOceanUnity==true&&h.IsCurrentSurface==false;
